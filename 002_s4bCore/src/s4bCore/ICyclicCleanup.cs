@@ -1,0 +1,7 @@
+namespace s4bCore
+{
+    public interface ICyclicCleanup
+    {
+        void CyclicCleanup();
+    }
+}

@@ -1,0 +1,8 @@
+namespace BraleTro.Loggers
+{
+    internal interface ILogger
+    {
+        void Message(string message);
+        void Error(string message);
+    }
+}
