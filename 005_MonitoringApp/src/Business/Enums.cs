@@ -4,7 +4,11 @@ namespace BraleTro
     {
         None,
         Inbound,
-        Outbound
+        Outbound,
+        Not_Defined,
+        Incoming,
+        Outgoing,
+        Unknown
     }
     public enum LoggerLevel
     {
@@ -29,7 +33,8 @@ namespace BraleTro
     {
         warmTransfer,
         conference,
-        none
+        none,
+        Consultation
     }
 
     public interface ITelephonyOps
@@ -66,7 +71,9 @@ namespace BraleTro
     {
         TooManyRequests = 429,
         ServerMethodFailed = 512,
-        ServerValidationFailed = 513
+        ServerValidationFailed = 513,
+        StateChangeTimeout = 514,
+        BeginStartConversationFailed = 515
 
 
     }

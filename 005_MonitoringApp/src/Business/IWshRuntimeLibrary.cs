@@ -19,4 +19,17 @@ namespace IWshRuntimeLibrary
         [DispId(0x7d1), MethodImpl(MethodImplOptions.InternalCall)]
         void Save();
     }
+
+    [ComImport, Guid("41904400-BE18-11D3-A28B-00104BD35090"), CoClass(typeof(WshShellClass)), InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+    public interface WshShell
+    {
+        [DispId(0x3ea)]
+        [return: MarshalAs(UnmanagedType.IDispatch)]
+        object CreateShortcut([In, MarshalAs(UnmanagedType.BStr)] string PathLink);
+    }
+
+    [ComImport, Guid("72C24DD5-D70A-438B-8A42-98424B88AFB8"), ClassInterface(ClassInterfaceType.None)]
+    public class WshShellClass
+    {
+    }
 }

@@ -3,7 +3,11 @@ namespace BraleTro
     public enum TriggerSource
     {
         RalvirexApp,
-        Skype
+        Skype,
+        Pbx,
+        Connector,
+        TriggerSource_Remote,
+        TriggerSource_Local
     }
 
     public enum TriggerSourceStage
@@ -15,6 +19,15 @@ namespace BraleTro
         Hold,
         Retrieve,
         Answer,
-        Merge
+        Merge,
+        TriggerSourceStage_Init,
+        TriggerSourceStage_Pick_Up,
+        TriggerSourceStage_Hangup,
+        TriggerSourceStage_Hold,
+        TriggerSourceStage_Resume,
+        TriggerSourceStage_BlindTransfer,
+        TriggerSourceStage_Conference,
+        Transfering,
+        Done
     }
 }

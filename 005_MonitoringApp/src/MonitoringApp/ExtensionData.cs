@@ -11,13 +11,13 @@ namespace BraleTro
 {
     public static class ExtensionData
     {
-        public static string SylaLia;
+        public static string RalvirexExt;
         public static string UserUriHash;
 
         public static void SetExtensionData(string extension)
         {
             UserUriHash = ComputeSHA1(extension);
-            SylaLia = extension.Replace("sip:", string.Empty);
+            RalvirexExt = extension.Replace("sip:", string.Empty);
         }
 
         public static void LoadExtensionDataFromConnector()
@@ -32,7 +32,7 @@ namespace BraleTro
                     {
                         dynamic r = JsonConvert.DeserializeObject(response);
                         UserUriHash = r.Connector.userUriHash;
-                        SylaLia = r.Lync.userUri;
+                        RalvirexExt = r.Lync.userUri;
                     }
                    
                 }

@@ -5,11 +5,6 @@ using System.Threading.Tasks;
 
 namespace s4bCore
 {
-  public interface ICyclicCleanup
-  {
-    void CyclicCleanup();
-  }
-
   public class CleanupTask
   {
     private readonly List<ICyclicCleanup> objectsToCyclicCleanup = new List<ICyclicCleanup>();
