@@ -251,7 +251,7 @@ namespace s4bMonitor
             }
             else
             {
-                support.Email(fromEmail, password, MessageBody.Text, fromEmail, Atc, smtpServer);
+                support.Email(fromEmail, password, MessageBody.Text, Reiceiver.Text, Atc, smtpServer);
             }
         }
 
