@@ -1,4 +1,6 @@
 using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
 using BraleTro;
 using Microsoft.Lync.Model;
 using Newtonsoft.Json.Linq;
@@ -205,18 +207,18 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void OptionsPreflightAnswersWithCors()
+        public async Task OptionsPreflightAnswersWithCors()
         {
-            var request = new System.Net.Http.HttpRequestMessage(new System.Net.Http.HttpMethod("OPTIONS"), SkyperConfig.HttpPrefix + "dial");
+            var request = new HttpRequestMessage(new HttpMethod("OPTIONS"), SkyperConfig.HttpPrefix + "dial");
             request.Headers.Add("Access-Control-Request-Headers", ApiParameters.PbxCallId);
-            var response = new System.Net.Http.HttpClient().SendAsync(request).Result;
+            var response = await new HttpClient().SendAsync(request);
             Assert.Equal(204, (int)response.StatusCode);
             Assert.Equal(ApiParameters.PbxCallId, response.Headers.GetValues("Access-Control-Allow-Headers").Single());
             Assert.Equal("*", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
         }
 
         [Fact]
-        public void ErrorAnswers()
+        public async Task ErrorAnswers()
         {
             Assert.Equal((404, "{\"code\": \"404\", \"msg\": \"UnknownUrlPattern\"}"), backend.Call("conferenceV3"));
             Assert.Equal((400, "{\"code\": \"400\", \"msg\": \"x-ralvirex-pbx-call-id not found.\"}"), backend.Call("hold"));
@@ -227,7 +229,7 @@ namespace Backend.Tests
             Assert.Equal((400, "{\"code\": \"400\", \"msg\": \"Pbx: " + unknown + " not found in tracker.\"}"), backend.Call("retrieve", unknown));
 
             backend.Call("park");
-            var again = new System.Net.Http.HttpClient().GetAsync(SkyperConfig.HttpPrefix + "park").Result;
+            var again = await new HttpClient().GetAsync(SkyperConfig.HttpPrefix + "park");
             Assert.Equal((int)CustomHttpCode.TooManyRequests, (int)again.StatusCode);
             Backend.WaitUntil(() => backend.Received("/fs/write").Any(r => r.Headers["RALVIREX-FN"] == "error.txt" && r.Body.Contains("UnknownUrlPattern")));
         }

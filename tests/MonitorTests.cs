@@ -4,6 +4,7 @@ using System.Runtime.Serialization;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using BraleTro;
 using s4bMonitor;
@@ -22,14 +23,14 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void StatusAndPingFromTheConnector()
+        public async Task StatusAndPingFromTheConnector()
         {
             var support = new Support();
             Thread.Sleep(SkyperConfig.DelayBetweenApiCallsMs);
-            support.Update().Wait();
+            await support.Update();
             Assert.Equal("SignedIn", GetStatus.Deserialize(support.responseString).Lync.lyncObjectState);
             Assert.Equal(ExtensionData.UserUriHash, GetStatus.Deserialize(support.responseString).Connector.userUriHash);
-            Assert.Equal(ExtensionData.UserUriHash, (string)support.PingAsync().Result["userUriHash"]);
+            Assert.Equal(ExtensionData.UserUriHash, (string)(await support.PingAsync())["userUriHash"]);
             Assert.Equal("Connected", new GaldeTia().CheckGaldeTiaStatus());
         }
 
