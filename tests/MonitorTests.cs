@@ -38,12 +38,12 @@ namespace Backend.Tests
         public void UploadLogFileToTheFileApi()
         {
             string file = Path.Combine(Path.GetTempPath(), "upload-" + Guid.NewGuid().ToString("N") + ".txt");
-            File.WriteAllText(file, "a log line");
+            File.WriteAllText(file, "a log line from Zoë");
             // No display here: the dialog, as the user leaves it, without its window.
             var dialog = (OpenFileDialog)FormatterServices.GetUninitializedObject(typeof(OpenFileDialog));
             dialog.FileName = file;
             Assert.True(new Support().Upload_Logfile(dialog));
-            Assert.Equal("a log line", backend.Cloud.Files[Path.GetFileName(file)]);
+            Assert.Equal("a log line from Zoë", backend.Cloud.Files[Path.GetFileName(file)]);
         }
 
         [Fact]

@@ -170,11 +170,11 @@ namespace OnPremUtils
         xhdrs.Add(tendfn);
         webClient = new WebClient();
         SetWebClient(ref webClient, ref xhdrs);
-        byte[] postBuff = Encoding.ASCII.GetBytes(bdy);
+        byte[] postBuff = Encoding.UTF8.GetBytes(bdy);
         byte[] respnBuff = webClient.UploadData(fsapiWriteUrl, "POST", postBuff);
         string respn = Encoding.ASCII.GetString(respnBuff);
         resContentType = webClient.ResponseHeaders[HttpResponseHeader.ContentType];
-        resContentLength = long.Parse(webClient.ResponseHeaders[HttpResponseHeader.ContentLength]);
+        resContentLength = long.TryParse(webClient.ResponseHeaders[HttpResponseHeader.ContentLength], out long length) ? length : respnBuff.LongLength;
         Utils.TryDispose(webClient);
         return respn.Trim();
       }
