@@ -105,6 +105,7 @@ namespace s4bMonitor
       reqFTP = (FtpWebRequest)FtpWebRequest.Create( "ftp://" + hostName + fileName );
       reqFTP.Method = WebRequestMethods.Ftp.UploadFile;
       reqFTP.Credentials = new NetworkCredential( userId, password );
+      reqFTP.EnableSsl = true;
       StreamReader sourceStream = new StreamReader( logFilePath );
       byte[] fileContents = Encoding.UTF8.GetBytes( sourceStream.ReadToEnd() );
       sourceStream.Close();
@@ -123,9 +124,18 @@ namespace s4bMonitor
       }
       if( success )
       {
-        FtpWebResponse response = (FtpWebResponse)reqFTP.GetResponse();
-        success = response.StatusDescription.Contains( "226" );
-        response.Close();
+        try
+        {
+          FtpWebResponse response = (FtpWebResponse)reqFTP.GetResponse();
+          success = response.StatusDescription.Contains( "226" );
+          response.Close();
+        }
+        catch( WebException ex )
+        {
+          ex.Response?.Close();
+          AppLogger.Error( "File upload error: " + ex.Message );
+          success = false;
+        }
       }
 
       return success;

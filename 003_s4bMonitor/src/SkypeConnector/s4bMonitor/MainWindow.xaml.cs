@@ -80,7 +80,6 @@ namespace s4bMonitor
                 string err = Skype4BizDriver.lastErrorMsg;
                 string error = "Skype for business driver has failed.\nPlease contact support.\n{0}".xFmt(err);
                 System.Windows.MessageBox.Show(error);
-                return;
             }
 
             ni.Icon = null;
