@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 using BraleTro;
+using Microsoft.Lync.Model;
 using Newtonsoft.Json.Linq;
 using RalvirexCloud;
 using SkypeConnector;
@@ -21,7 +22,8 @@ namespace Backend.Tests
     {
     }
 
-    // The cloud stand-in, and the connector started by its own Main, with the shipped Skyper.config at Paths.ConfigPath.
+    // The cloud stand-in, and the connector started by its own Main, with the shipped Skyper.config at Paths.ConfigPath,
+    // in a time zone other than UTC and with a call already ringing in Skype when it starts.
     public class Backend
     {
         public readonly Cloud Cloud = new Cloud("http://localhost:8124/");
@@ -30,6 +32,8 @@ namespace Backend.Tests
         public Backend()
         {
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "backend-tests-" + Guid.NewGuid().ToString("N")));
+            Environment.SetEnvironmentVariable("TZ", "Asia/Kolkata");
+            TimeZoneInfo.ClearCachedData();
             Start();
         }
 
@@ -39,6 +43,7 @@ namespace Backend.Tests
             Directory.CreateDirectory(Paths.AppPath);
             File.Copy("Skyper.config", Paths.ConfigPath);
             Cloud.Start();
+            LyncClient.GetClient(false).Ring("sip:early@example.com");
 
             MethodInfo main = typeof(Skyper).Assembly.GetType("EntryPoint.__ep__").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
             new Thread(() => main.Invoke(null, null)) { IsBackground = true }.Start();

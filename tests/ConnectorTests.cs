@@ -1,4 +1,9 @@
+using System;
+using System.IO;
 using System.Linq;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using System.Net.Http;
 using System.Threading.Tasks;
 using BraleTro;
@@ -42,7 +47,8 @@ namespace Backend.Tests
         [Fact]
         public void StartLogsAppStartPushesTheStatusAndAnswers()
         {
-            backend.WaitForEvents("AgentStatusChange", e => (string)e.SelectToken("event.payload.skypeStatus") == "Free");
+            JObject status = backend.WaitForEvents("AgentStatusChange", e => (string)e.SelectToken("event.payload.skypeStatus") == "Free").First();
+            Assert.InRange(DateTime.UtcNow - (DateTime)status["producerTimestamp"], TimeSpan.Zero, TimeSpan.FromMinutes(5));
             Assert.Contains(backend.Received("/fs/write"), r => r.Headers["RALVIREX-FN"] == "info.txt" && r.Body.Contains("Event: AppStart"));
             Assert.Equal(200, backend.Call("get/status").Code);
         }
@@ -59,10 +65,30 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void DialBodyArrivingInTwoPartsIsReadWholeAndForwardedAsUtf8()
+        {
+            string json = "{\"phoneNumber\": \"5550103\", \"note\": \"Zoë\"}";
+            byte[] body = Encoding.UTF8.GetBytes(json);
+            byte[] head = Encoding.ASCII.GetBytes("POST /dial HTTP/1.1\r\nHost: localhost\r\nContent-Type: application/json\r\nContent-Length: " + body.Length + "\r\n\r\n");
+            Thread.Sleep(SkyperConfig.DelayBetweenApiCallsMs);
+            using (var tcp = new TcpClient("localhost", new Uri(SkyperConfig.HttpPrefix).Port) { ReceiveTimeout = 10000 })
+            {
+                NetworkStream stream = tcp.GetStream();
+                stream.Write(head, 0, head.Length);
+                stream.Write(body, 0, 10);
+                Thread.Sleep(300);
+                stream.Write(body, 10, body.Length - 10);
+                Assert.StartsWith("HTTP/1.1 200", new StreamReader(stream).ReadLine());
+            }
+            Backend.WaitUntil(() => backend.Received("/api/dial").Any(r => r.Body == json));
+            backend.Call("hangup", backend.WaitState("5550103", "Connecting", "Connected"));
+        }
+
+        [Fact]
         public void RingingCallIsAnswered()
         {
             string pbx = Answered("caller1@example.com");
-            Assert.Contains(Ping()["pingData"], c => (string)c["URIs"] == "sip:agent@localhost;sip:caller1@example.com" && (string)c["ConversationState"] == "Connected");
+            Assert.Contains(Ping()["pingData"], c => (string)c["URIs"] == "sip:agent@localhost;sip:caller1@example.com" && (string)c["ConversationState"] == "Connected" && ((string)c["ConversationID"]).Length == 36);
             Assert.Equal((200, Success), backend.Call("hangup", pbx));
             backend.WaitState("caller1@example.com", "Connected", "Disconnected");
         }
@@ -206,15 +232,25 @@ namespace Backend.Tests
             Assert.Equal("sip:agent@localhost", (string)data.SelectToken("Self.Contact.Uri"));
         }
 
-        [Fact]
-        public async Task OptionsPreflightAnswersWithCors()
+        private static Task<HttpResponseMessage> Preflight(string origin)
         {
             var request = new HttpRequestMessage(new HttpMethod("OPTIONS"), SkyperConfig.HttpPrefix + "dial");
             request.Headers.Add("Access-Control-Request-Headers", ApiParameters.PbxCallId);
-            var response = await new HttpClient().SendAsync(request);
+            request.Headers.Add("Origin", origin);
+            return new HttpClient().SendAsync(request);
+        }
+
+        [Fact]
+        public async Task OptionsPreflightAnswersWithCorsForTheCloudOnly()
+        {
+            var response = await Preflight("http://localhost:8124");
             Assert.Equal(204, (int)response.StatusCode);
             Assert.Equal(ApiParameters.PbxCallId, response.Headers.GetValues("Access-Control-Allow-Headers").Single());
-            Assert.Equal("*", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
+            Assert.Equal("http://localhost:8124", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
+
+            var foreign = await Preflight("http://elsewhere.example");
+            Assert.Equal(204, (int)foreign.StatusCode);
+            Assert.False(foreign.Headers.Contains("Access-Control-Allow-Origin"));
         }
 
         [Fact]
@@ -227,6 +263,10 @@ namespace Backend.Tests
             Assert.Equal((400, "{\"code\": \"400\", \"msg\": \"Pbx call id is in wrong format.\"}"), backend.Call("hold", "not-a-pbx-id"));
             string unknown = ExtensionData.UserUriHash + "_0000000000000002";
             Assert.Equal((400, "{\"code\": \"400\", \"msg\": \"Pbx: " + unknown + " not found in tracker.\"}"), backend.Call("retrieve", unknown));
+            Assert.Equal((400, "{\"code\": \"400\", \"msg\": \"name not found.\"}"), backend.Call("agent/statuses", json: "{\"type\": \"away\"}"));
+            var (code, body) = backend.Call("dial", json: "{\"phoneNumber\": \"1");
+            Assert.Equal(500, code);
+            Assert.StartsWith("Unterminated string. Expected delimiter: \"", (string)JObject.Parse(body)["msg"]);
 
             backend.Call("park");
             var again = await new HttpClient().GetAsync(SkyperConfig.HttpPrefix + "park");

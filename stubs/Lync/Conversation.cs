@@ -51,7 +51,7 @@ namespace Microsoft.Lync.Model.Conversation
 
     public enum ConversationProperty
     {
-        AccumulatedHistoricalMaximumIncomingCallRate,
+        Id,
         LastActivityTime
     }
 
@@ -124,7 +124,7 @@ namespace Microsoft.Lync.Model.Conversation
                 Participants.Add(new Participant(new Contact(uri.StartsWith("sip:") || uri.StartsWith("tel:") ? uri : "tel:" + uri, ContactAvailability.None), false, null));
             AudioVideo = new AVModality(this);
             Modalities.Add(ModalityTypes.AudioVideo, AudioVideo);
-            Properties[ConversationProperty.AccumulatedHistoricalMaximumIncomingCallRate] = Guid.NewGuid().ToString();
+            Properties[ConversationProperty.Id] = Guid.NewGuid().ToString();
             Properties[ConversationProperty.LastActivityTime] = DateTime.Now;
         }
 

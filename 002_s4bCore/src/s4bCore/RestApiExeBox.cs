@@ -79,14 +79,14 @@ namespace s4bCore
                 return true;
             }
 
-            LoadParamsBag();
-
             previousCallMethod = callMethod;
             previousCallDateTime = callDateTime;
             callDateTime = DateTime.Now;
 
             try
             {
+                LoadParamsBag();
+
                 // Verify x-ralvirex-pbx-call-id if present
                 if (!VerifyPbx())
                 {
@@ -147,14 +147,14 @@ namespace s4bCore
         public bool SetReturnBuff(HttpStatusCode code, string msg = null)
         {
             cntx.Response.StatusCode = (int)code;
-            returnJsonBuff = SysExtensions.xFormat("{{\"code\": \"{0}\", \"msg\": \"{1}\"}}", cntx.Response.StatusCode.ToString(), msg == null ? code.ToString() : msg);
+            returnJsonBuff = SysExtensions.xFormat("{{\"code\": \"{0}\", \"msg\": {1}}}", cntx.Response.StatusCode.ToString(), JsonConvert.ToString(msg == null ? code.ToString() : msg));
 
             return true;
         }
         public bool SetReturnBuff(CustomHttpCode code, string msg = null)
         {
             cntx.Response.StatusCode = (int)code;
-            returnJsonBuff = SysExtensions.xFormat("{{\"code\": \"{0}\", \"msg\": \"{1}\"}}", cntx.Response.StatusCode.ToString(), msg == null ? code.ToString() : msg);
+            returnJsonBuff = SysExtensions.xFormat("{{\"code\": \"{0}\", \"msg\": {1}}}", cntx.Response.StatusCode.ToString(), JsonConvert.ToString(msg == null ? code.ToString() : msg));
 
             return true;
         }
@@ -180,6 +180,13 @@ namespace s4bCore
                 return (new Regex(PBX_CALLID_FORMAT)).IsMatch(paramBag["x-ralvirex-pbx-call-id"]);
 
             return true;
+        }
+        // Only the cloud that the connector forwards to (apiUrl) may call it from a browser
+        private string AllowedOrigin()
+        {
+            Uri api;
+            string origin = cntx.Request.Headers["Origin"];
+            return Uri.TryCreate(SkyperConfig.ApiUrl, UriKind.Absolute, out api) && api.GetLeftPart(UriPartial.Authority) == origin ? origin : null;
         }
         private void MapUrlToMethod()
         {
@@ -209,7 +216,9 @@ namespace s4bCore
         {
             try
             {
-                cntx.Response.AddHeader("Access-Control-Allow-Origin", "*");
+                var origin = AllowedOrigin();
+                if (origin != null)
+                    cntx.Response.AddHeader("Access-Control-Allow-Origin", origin);
                 cntx.Response.ContentType = "application/json";
 
                 // Test will raise exception on error
@@ -285,8 +294,10 @@ namespace s4bCore
                     if (dataBuffer.Length == 0)
                         break;
 
-                    cntx.Request.InputStream.Read(dataBuffer, 0, dataBuffer.Length);
-                    jsonBody = Encoding.ASCII.GetString(dataBuffer);
+                    int read = 0, n;
+                    while (read < dataBuffer.Length && (n = cntx.Request.InputStream.Read(dataBuffer, read, dataBuffer.Length - read)) > 0)
+                        read += n;
+                    jsonBody = Encoding.UTF8.GetString(dataBuffer, 0, read);
                     LoadParamBagFromJson();
                     break;
                 case "GET":
@@ -344,8 +355,12 @@ namespace s4bCore
             cntx.Response.Headers.Add("Access-Control-Allow-Methods", "OPTIONS, GET, POST, PUT");
 
             var hdrs = cntx.Request.Headers["Access-Control-Request-Headers"];
-            cntx.Response.Headers.Add("Access-Control-Allow-Headers", hdrs);
-            cntx.Response.Headers.Add("Access-Control-Allow-Origin", "*");
+            var origin = AllowedOrigin();
+            if (origin != null)
+            {
+                cntx.Response.Headers.Add("Access-Control-Allow-Headers", hdrs);
+                cntx.Response.Headers.Add("Access-Control-Allow-Origin", origin);
+            }
 
             cntx.Response.OutputStream.Flush();
             cntx.Response.OutputStream.Close();

@@ -56,7 +56,7 @@ namespace s4bCore.PbxClients
 
         public IEnumerable<IConversationService> Conversations
         {
-            get { return client.ConversationManager.Conversations.Select(c => CWrapperTracker.GetConversationWrapperByInnerObject(c).Conversation); }
+            get { return client.ConversationManager.Conversations.Select(c => CWrapperTracker.GetConversationWrapperByInnerObject(c)?.Conversation).Where(c => c != null); }
         }
 
         public LyncClientCapabilityTypes Capabilities

@@ -38,7 +38,7 @@ namespace BraleTro {
         }
         public static byte[] xToBytes(this string str)
         {
-            return Encoding.ASCII.GetBytes(str);
+            return Encoding.UTF8.GetBytes(str);
         }
 
         public static string xAttrUrlRgx(this XmlNode xn)

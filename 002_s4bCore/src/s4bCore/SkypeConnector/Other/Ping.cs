@@ -43,7 +43,7 @@ namespace s4bCore
                 {
 
                     var convState = conv.State.ToString();
-                    var conversationId = (string)conv.Properties[Microsoft.Lync.Model.Conversation.ConversationProperty.AccumulatedHistoricalMaximumIncomingCallRate];
+                    var conversationId = (string)conv.Properties[Microsoft.Lync.Model.Conversation.ConversationProperty.Id];
                     var lastActivity = (DateTime)conv.Properties[Microsoft.Lync.Model.Conversation.ConversationProperty.LastActivityTime];
                     var modality = conv.State.ToString();
                     List<string> uris = new List<string>();

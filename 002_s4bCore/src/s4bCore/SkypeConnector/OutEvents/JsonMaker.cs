@@ -92,7 +92,7 @@ namespace s4bCore
             string prefix = "{\"organizationId\": \"" + SkyperConfig.OrgID + "\", \"event\": ";
             string eventData = "{{\"provider\": \"skype\", \"providerEnv\": \"{0}\", \"targetEnv\": \"{1}\", \"type\": \"{2}\", \"ver\": \"0.2.0\", \"payload\": {3}}}".xFormat(providerEnv, targetEnv, eventType, json);
             string sufix = ",\"adaptor\": \"skype-for-business-v2\"" +
-                ",\"producerTimestamp\": \"" + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss.fffZ") + "\"" +
+                ",\"producerTimestamp\": \"" + DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture) + "\"" +
                 ",\"extension\": \"" + ExtensionData.RalvirexExt + "\"}";
 
             // zlozenie calego eventu z czesci

@@ -332,7 +332,7 @@ namespace s4bCore
 
         public bool __act_agent_statuses()
         {
-            if (!VerifyParameters("type"))
+            if (!VerifyParameters("type", "name"))
                 return false;
 
             string statusName = ExeBox.ParamsBag["name"];
