@@ -1,10 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using System.Net.Http;
 using System.Threading.Tasks;
 using BraleTro;
 using Microsoft.Lync.Model;
