@@ -43,12 +43,12 @@ namespace BraleTro
             }
         }
 
-        static string ComputeSHA1(string email)
+        static string ComputeSHA1(string extension)
         {
             using (SHA1 sha1Hash = SHA1.Create())
             {
                 //From String to byte array
-                byte[] data = sha1Hash.ComputeHash(Encoding.UTF8.GetBytes(email));
+                byte[] data = sha1Hash.ComputeHash(Encoding.UTF8.GetBytes(extension));
                 var sBuilder = new StringBuilder();
 
                 // Loop through each byte of the hashed data  

@@ -67,7 +67,7 @@ namespace BraleTro
             string pbxCallID = "{0}_0000000000000000".xFormat(Guid.NewGuid().ToString());
             string pbxPhoneNumber = "234562";
             Console.WriteLine("\t--- galdetia fire event --- \n\tpbxCallID: {0}".xFormat(pbxCallID));
-            string eventstr = eventTemplate?.xFormat(RalleDor.Connected.ToString(), CallDirection.Inbound.ToString(), pbxPhoneNumber, extension, pbxCallID);
+            string eventstr = eventTemplate?.xFormat(CallState.Connected.ToString(), CallDirection.Inbound.ToString(), pbxPhoneNumber, extension, pbxCallID);
             Console.WriteLine("\n\tevent string:\n\t{0}\n".xFormat(eventstr));
             Console.ResetColor();
 

@@ -2,7 +2,7 @@ using Newtonsoft.Json;
 
 namespace BraleTro
 {
-    public enum RalleDor
+    public enum CallState
     {
         None,
         Ringing,

@@ -92,7 +92,7 @@ namespace OnPremUtils
   }
   interface IOnPremAPI
   {
-    string __fs_write(string dir, string fn, string ctype, List<HttpHeader> extraHdrs = null);
+    string __fs_write(string fn, string bdy, string ctype, List<HttpHeader> extraHdrs = null);
     string __fs_read(string dir, string fn, string ctype, List<HttpHeader> extraHdrs = null);
     string __fs_list(string dir, string pattern, string ctype, List<HttpHeader> extraHdrs = null);
   }
@@ -164,10 +164,10 @@ namespace OnPremUtils
       {
         if (string.IsNullOrEmpty(fsapiWriteUrl))
           throw new Exception("StringIsNullOrEmpty: __fs_write/fsapiWriteUrl");
-        HttpHeader tendfn = new HttpHeader(OnPremApiConstants.RALVIREX_FN, fn);
+        HttpHeader fnHeader = new HttpHeader(OnPremApiConstants.RALVIREX_FN, fn);
         if (xhdrs == null)
           xhdrs = new List<HttpHeader>();
-        xhdrs.Add(tendfn);
+        xhdrs.Add(fnHeader);
         webClient = new WebClient();
         SetWebClient(ref webClient, ref xhdrs);
         byte[] postBuff = Encoding.UTF8.GetBytes(bdy);

@@ -8,7 +8,7 @@ using BraleTro;
 
 namespace EntryPoint
 {
-    class __ep__
+    class Program
     {
         [ExcludeFromCodeCoverage]
         static void Main()

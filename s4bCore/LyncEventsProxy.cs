@@ -67,9 +67,9 @@ namespace s4bCore
                 this.removedConversationBuffer.Add(new RemovedConversationWrapper(foundWrapper));
         }
 
-        public void CreatedConversationAddedHandler(ConversationWrapper exisitingConversation)
+        public void CreatedConversationAddedHandler(ConversationWrapper existingConversation)
         {
-            Console.WriteLine("\t=== OnConversationAdded:\n\t\t{0} ===".xFormat(exisitingConversation.PbxCallId));
+            Console.WriteLine("\t=== OnConversationAdded:\n\t\t{0} ===".xFormat(existingConversation.PbxCallId));
         }
     }
 }

@@ -22,8 +22,8 @@ namespace s4bCore
         private string ReadLyncStatus()
         {
             string contactAvailability;
-            string singleState =  this.apiOps.ExeBox.PbxClient.GetKeyObject() != null ?  "Found": "NotFound";
-            string lyncObject = this.apiOps.ExeBox.PbxClient.State?.ToString() ?? "NotFound";
+            string lyncObject =  this.apiOps.ExeBox.PbxClient.GetKeyObject() != null ?  "Found": "NotFound";
+            string lyncObjectState = this.apiOps.ExeBox.PbxClient.State?.ToString() ?? "NotFound";
 
             try
             {
@@ -35,7 +35,7 @@ namespace s4bCore
             }
 
             return @"{{""lyncObject"": ""{0}"", ""lyncObjectState"": ""{1}"", ""contactStatus"": ""{2}"", ""userUri"": ""{3}""}}"
-                .xFormat(singleState, lyncObject, contactAvailability, ExtensionData.RalvirexExt);
+                .xFormat(lyncObject, lyncObjectState, contactAvailability, ExtensionData.RalvirexExt);
         }
 
         private  string ReadConnectorStatus()

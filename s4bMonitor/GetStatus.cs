@@ -19,7 +19,7 @@ namespace s4bMonitor
 
     public string upTimeSecs { get; set; }
 
-    public string exceptionCount { get; set; }
+    public string exceptionCounter { get; set; }
 
     public string userUriHash { get; set; }
   }

@@ -148,14 +148,14 @@ namespace s4bMonitor
 
                     JObject Jobj = JObject.Parse(formattedJson);
 
-                    treeview2.Items.Clear();
+                    StatusTreeView.Items.Clear();
                     TreeViewItem treeNode = new TreeViewItem
                     {
                         Header = "API-OPS"
                     };
                     treeNode.Foreground = new SolidColorBrush(Color.FromRgb(40, 48, 83));
                     string DisplayName = support.Readname(Jobj);
-                    treeview2.Items.Add(treeNode);
+                    StatusTreeView.Items.Add(treeNode);
                     dynamic treeName = treeNode.Items[treeNode.Items.Add(new TreeViewItem
                     {
                         Header = DisplayName,
@@ -164,12 +164,12 @@ namespace s4bMonitor
                     })];
                     treeNode.IsExpanded = true;
                     support.AddNode(Jobj, treeName);
-                    support.TraverseSearch(treeview2.Items);
-                    treeview1.Foreground = new SolidColorBrush(Color.FromRgb(40, 48, 83));
+                    support.TraverseSearch(StatusTreeView.Items);
+                    PingTreeView.Foreground = new SolidColorBrush(Color.FromRgb(40, 48, 83));
 
 
 
-                    treeview2.UpdateLayout();
+                    StatusTreeView.UpdateLayout();
                     if (lync.lyncObjectState != string.Empty)
                         SkypeStatusLabel.Content = lync.lyncObjectState;
                     else
@@ -230,14 +230,14 @@ namespace s4bMonitor
             DeviceID.Text = deviceId;
         }
 
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void SendEmail_Click(object sender, RoutedEventArgs e)
         {
             if (string.IsNullOrEmpty(SmtpServer.Text))
             {
                 SettingsMessageTextBoxMail.Text = "Could not send because SMTP is not set!";
                 SettingsMessageTextBoxMail.Foreground = Brushes.Red;
             }
-            else if (string.IsNullOrEmpty(Reiceiver.Text))
+            else if (string.IsNullOrEmpty(Receiver.Text))
             {
                 SettingsMessageTextBoxMail.Text = "Could not send because Receiver was not set";
                 SettingsMessageTextBoxMail.Foreground = Brushes.Red;
@@ -250,7 +250,7 @@ namespace s4bMonitor
             }
             else
             {
-                support.Email(fromEmail, password, MessageBody.Text, Reiceiver.Text, Atc, smtpServer);
+                support.Email(fromEmail, password, MessageBody.Text, Receiver.Text, Atc, smtpServer);
             }
         }
 
@@ -373,7 +373,7 @@ namespace s4bMonitor
             SupportMessageTextBox.Text = null;
             SettingsMessageTextBox.Text = null;
             LogFileTextBox.Text = null;
-            smtpserver.Text = null;
+            FtpServer.Text = null;
             OrgIdTextBox.BorderBrush = Brushes.LightGray;
             ExtensionTextBox.BorderBrush = Brushes.LightGray;
 
@@ -394,11 +394,11 @@ namespace s4bMonitor
             SupportMessageTextBox.Text = null;
 
             string logFile = LogFileTextBox.Text;
-            string smtpServer = smtpserver.Text;
+            string ftpServer = FtpServer.Text;
             string ftpId = FtpHostID.Text;
             string ftpPassword = PasswordBox.Password;
 
-            if (string.IsNullOrEmpty(logFile) || string.IsNullOrEmpty(smtpServer) || string.IsNullOrEmpty(ftpId) || string.IsNullOrEmpty(ftpPassword)) 
+            if (string.IsNullOrEmpty(logFile) || string.IsNullOrEmpty(ftpServer) || string.IsNullOrEmpty(ftpId) || string.IsNullOrEmpty(ftpPassword)) 
             {
                 SupportMessageTextBox.Text = "None of the parameters can be empty!";
                 SupportMessageTextBox.Foreground = Brushes.Red;
@@ -406,7 +406,7 @@ namespace s4bMonitor
                 return;
             }
 
-            bool uploadSuccess = support.FTPUpload(logFile, smtpServer, ftpId, ftpPassword);
+            bool uploadSuccess = support.FTPUpload(logFile, ftpServer, ftpId, ftpPassword);
 
           
                 
@@ -431,7 +431,7 @@ namespace s4bMonitor
             {
                 try
                 {
-                    treeview1.Items.Clear();
+                    PingTreeView.Items.Clear();
                     TreeViewItem treeNode = new TreeViewItem
                     {
                         Header = "API-OPS",
@@ -439,7 +439,7 @@ namespace s4bMonitor
                     };
                     treeNode.IsExpanded = true;
                     string DisplayName = support.Readname(Jobj);
-                    treeview1.Items.Add(treeNode);
+                    PingTreeView.Items.Add(treeNode);
                     dynamic treeName = treeNode.Items[treeNode.Items.Add(new TreeViewItem
                     {
                         Header = DisplayName,
@@ -447,12 +447,12 @@ namespace s4bMonitor
                         Foreground = new SolidColorBrush(Color.FromRgb(40, 48, 83))
                     })];
                     support.AddNode(Jobj, treeName);
-                    support.TraverseSearch(treeview1.Items);
-                    treeview1.Foreground = new SolidColorBrush(Color.FromRgb(40, 48, 83));
+                    support.TraverseSearch(PingTreeView.Items);
+                    PingTreeView.Foreground = new SolidColorBrush(Color.FromRgb(40, 48, 83));
 
                     Dispatcher.Invoke(() =>
                     {
-                        treeview1.UpdateLayout();
+                        PingTreeView.UpdateLayout();
                     });
                 }
                 catch (Exception ex)

@@ -256,10 +256,10 @@ namespace s4bMonitor
     public string[] DecodeFTP( string EncodedText )
     {
       string orgid = SkyperConfig.OrgID;
-      string smtp = DecryptString( orgid, EncodedText );
-      string[] arrEmail = smtp.Split( ';' );
-      FTPServer = arrEmail[0];//For FTP
-      return arrEmail;
+      string ftp = DecryptString( orgid, EncodedText );
+      string[] arrFTP = ftp.Split( ';' );
+      FTPServer = arrFTP[0];//For FTP
+      return arrFTP;
     }
 
     /// <summary>

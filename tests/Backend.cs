@@ -45,7 +45,7 @@ namespace Backend.Tests
             Cloud.Start();
             LyncClient.GetClient(false).Ring("sip:early@example.com");
 
-            MethodInfo main = typeof(Skyper).Assembly.GetType("EntryPoint.__ep__").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
+            MethodInfo main = typeof(Skyper).Assembly.GetType("EntryPoint.Program").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
             new Thread(() => main.Invoke(null, null)) { IsBackground = true }.Start();
             WaitUntil(() =>
             {
