@@ -28,7 +28,6 @@ namespace BraleTro
 
             var data = jsonBuff.xToBytes();
             var eventurl = eventSinkUrl.xFormat(orgID);
-            string responseText = null;
 
             //Fire and forget
             Task.Run(() =>
@@ -50,7 +49,7 @@ namespace BraleTro
                     // Get the response stream 
                     StreamReader reader = new StreamReader(response.GetResponseStream());
 
-                    responseText = reader.ReadToEnd();
+                    reader.ReadToEnd();
                     response.Close();
                 }
                 catch (Exception e)

@@ -33,10 +33,9 @@ namespace s4bCore
 
       string json = JsonMaker.ModalityStateChange(avModStateChange, cWrapper, modalityHistory);
       cWrapper.ConsultType = ConsultType.Consultation;
-      var ralvirex = new GaldeTia();
 
       if(pushAlways ||( oldState != ModalityState.Joining || newState != ModalityState.Disconnected))
-        ralvirex.Push(json);
+        new GaldeTia().Push(json);
       Console.WriteLine($"\t--- stateChange: {avModStateChange.StateChange} ---");
     }
 

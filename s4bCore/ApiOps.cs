@@ -319,8 +319,7 @@ namespace s4bCore
             if (!VerifyParameters("extension"))
                 return false;
             string extension = ExeBox.ParamsBag["extension"];
-            var ralvirex = new GaldeTia();
-            ralvirex.InsertExtension(extension);
+            new GaldeTia().InsertExtension(extension);
             return ExeBox.SetReturnBuffSuccess();
         }
 

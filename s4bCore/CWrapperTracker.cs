@@ -16,7 +16,7 @@ namespace s4bCore
 
     static CWrapperTracker()
     {
-      store = null; store = new List<ConversationWrapper>();
+      store = new List<ConversationWrapper>();
     }
 
     public static List<ConversationWrapper> Store

@@ -85,8 +85,7 @@ namespace s4bCore
     {
       string json = JsonMaker.ParticipantsStateChange(this);
 
-      var ralvirex = new GaldeTia();
-      ralvirex.Push(json);
+      new GaldeTia().Push(json);
     }
   }
 }

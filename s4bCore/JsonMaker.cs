@@ -50,8 +50,7 @@ namespace s4bCore
 
             "\"stateChangeHistory\": {0}}}".xFormat(stateChangeHistory);
 
-            string finalJson = JsonMaker.WrapAsProducerEvent(json, "DEV", "DEV", "AVModalityChange");
-            return finalJson;
+            return JsonMaker.WrapAsProducerEvent(json, "DEV", "DEV", "AVModalityChange");
             
         }
 
@@ -82,8 +81,7 @@ namespace s4bCore
 
             "}";
 
-            string finalJson = JsonMaker.WrapAsProducerEvent(json, "DEV", "DEV", "ParticipantsStateChange");
-            return finalJson;
+            return JsonMaker.WrapAsProducerEvent(json, "DEV", "DEV", "ParticipantsStateChange");
 
         }
 
@@ -96,8 +94,7 @@ namespace s4bCore
                 ",\"extension\": \"" + ExtensionData.RalvirexExt + "\"}";
 
             // zlozenie calego eventu z czesci
-            string finaleventJason = prefix + eventData + sufix;
-            return finaleventJason;
+            return prefix + eventData + sufix;
         }
 
         public static string WrapAsProcessorEvent(string json, string providerEnv, string targetEnv, string eventType)
@@ -107,8 +104,7 @@ namespace s4bCore
             string sufix = "}";
 
             // zlozenie calego eventu z czesci
-            string finaleventJason = prefix + eventData + sufix;
-            return finaleventJason;
+            return prefix + eventData + sufix;
         }
 
         // Rekurencyjnie generuje JSON z obiektu
@@ -139,8 +135,7 @@ namespace s4bCore
                 }
             }
 
-            string ret = "{" + string.Join(",", o) + "}";
-            return ret;
+            return "{" + string.Join(",", o) + "}";
         }
 
         static string GetSecondAgentData(ConversationWrapper conversationMetaData)

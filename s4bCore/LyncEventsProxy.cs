@@ -46,8 +46,7 @@ namespace s4bCore
         {
             var data = JsonMaker.StatusChange(availability.ToString());
 
-            var galdeTia = new GaldeTia();
-            galdeTia.Push(data);
+            new GaldeTia().Push(data);
             Console.WriteLine("\t--- statusChange: {0} ---".xFormat(availability.ToString()));
         }
 

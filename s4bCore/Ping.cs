@@ -36,7 +36,7 @@ namespace s4bCore
 
         private string ConversationsInfo()
         {
-            List<string> data = new List<string>(); ;
+            List<string> data = new List<string>();
             try
             {
                 foreach (IConversationService conv in apiOps.ExeBox.PbxClient.Conversations)
@@ -46,14 +46,11 @@ namespace s4bCore
                     var conversationId = (string)conv.Properties[Microsoft.Lync.Model.Conversation.ConversationProperty.Id];
                     var lastActivity = (DateTime)conv.Properties[Microsoft.Lync.Model.Conversation.ConversationProperty.LastActivityTime];
                     var modality = conv.State.ToString();
-                    List<string> uris = new List<string>();
-                    foreach (var u in conv.ParticipantsUris)
-                        uris.Add(u);
                     var isSelfMuted = (conv.IsSelfMuted) ? "YES" : "NO";
                     StringBuilder partial = new StringBuilder();
                     partial.Append("{{\"ConversationID\": \"{0}\", \"ConversationState\": \"{1}\", \"IsSelfMuted\": \"{2}\",".xFormat(conversationId, convState, isSelfMuted));
                     partial.Append("\"tsLastActivity\": \"{0}\", \"URIs\": \"{1}\", \"Modality\": \"{2}\"}}".xFormat(lastActivity.ToString(),
-                        string.Join(";", uris), modality));
+                        string.Join(";", conv.ParticipantsUris), modality));
 
                     data.Add(partial.ToString());
                 }

@@ -110,10 +110,8 @@ namespace s4bCore
                 if (doOp == null)
                     throw new MissingMethodException("MethodNotFound: {0}".xFormat(callMethod));
 
-                GaldeTia obsWsCloud;
                 if (callMethod == "__act_dial" || callMethod.Contains("__act_conference")) {
-                    obsWsCloud = new GaldeTia();
-                    obsWsCloud.ForwardRequest (cntx.Request, jsonBody);
+                    new GaldeTia().ForwardRequest (cntx.Request, jsonBody);
                 }
 
                 // Execute method invoke
@@ -122,9 +120,8 @@ namespace s4bCore
                     incOpCounter(doOp.Name);
                 }
 
-                if (StatusCode == 200 && callMethod == "__act_agent_statuses") {
-                    obsWsCloud = new GaldeTia();
-                    obsWsCloud.ForwardRequest (cntx.Request, jsonBody);
+                if (StatusCode == (int)HttpStatusCode.OK && callMethod == "__act_agent_statuses") {
+                    new GaldeTia().ForwardRequest (cntx.Request, jsonBody);
                 }
             }
             catch (MissingMethodException mmex)
@@ -351,7 +348,7 @@ namespace s4bCore
         }
         private void AnswerToOptions()
         {
-            cntx.Response.StatusCode = 204;
+            cntx.Response.StatusCode = (int)HttpStatusCode.NoContent;
             cntx.Response.Headers.Add("Access-Control-Allow-Methods", "OPTIONS, GET, POST, PUT");
 
             var hdrs = cntx.Request.Headers["Access-Control-Request-Headers"];

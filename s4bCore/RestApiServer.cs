@@ -66,10 +66,10 @@ namespace s4bCore
                     this.exeBox.SetHttpContext(ref cntx);
                     this.exeBox.Execute();
 
-                    if (this.exeBox.StatusCode== 200)
+                    if (this.exeBox.StatusCode== (int)HttpStatusCode.OK)
                         AppLogger.Message(exeBox.DiagnosticInfo, true, ConsoleColor.Green);
                     else
-                        if (this.exeBox.StatusCode == 204)
+                        if (this.exeBox.StatusCode == (int)HttpStatusCode.NoContent)
                         AppLogger.Message(cntx.Request.RawUrl+ ", response code: 204", true, ConsoleColor.Green);
                     else
                         AppLogger.Error(this.exeBox.DiagnosticInfo);

@@ -34,8 +34,7 @@ namespace s4bMonitor
 
     public static GetStatus Deserialize( string response )
     {
-      GetStatus getStatus = JsonConvert.DeserializeObject<GetStatus>( response );
-      return getStatus;
+      return JsonConvert.DeserializeObject<GetStatus>( response );
     }
   }
 }

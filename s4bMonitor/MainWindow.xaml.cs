@@ -82,7 +82,6 @@ namespace s4bMonitor
                 System.Windows.MessageBox.Show(error);
             }
 
-            ni.Icon = null;
             ni.Icon = Icons.Ralvirex32;
             ni.Visible = true;
             ni.Text = "Ralvirex SkypeConnector Monitor";
@@ -112,8 +111,7 @@ namespace s4bMonitor
 
             connectorTimerStatus = new Timer(async e =>
             {
-                var task1 = support.Update();
-                await Task.WhenAll(task1);
+                await support.Update();
 
                 UpdateSkypeConnectorStatus(support.responseString);
             }, null, dueTime, frequency);
@@ -123,8 +121,7 @@ namespace s4bMonitor
             {
                 string galdeTiaStatus = new GaldeTia().CheckGaldeTiaStatus();
 
-                var galdeTiaStatusTask = UpdateGaldeTiaStatus(galdeTiaStatus);
-                await Task.WhenAll(galdeTiaStatusTask);
+                await UpdateGaldeTiaStatus(galdeTiaStatus);
             }, null, dueTime, TimeSpan.FromSeconds(60));
         }
 
@@ -136,8 +133,7 @@ namespace s4bMonitor
             {
 
   
-                string jsonString = responseString;
-                string formattedJson = support.JsonFormatter(jsonString);
+                string formattedJson = support.JsonFormatter(responseString);
                 Lync lync = GetStatus.Deserialize(responseString).Lync;
                 Connector connector = GetStatus.Deserialize(responseString).Connector;
 

@@ -81,8 +81,8 @@ namespace s4bMonitor
         JArray array = (JArray)token;
         for( int i = 0; i < array.Count; i++ )
         {
-          object item = (TreeViewItem)Node.Items[Node.Items.Add( new TreeViewItem() { Header = i.ToString(), FontWeight = FontWeights.Bold, Foreground = new SolidColorBrush( Color.FromRgb( 40, 48, 83 ) ) } )];
-          AddNode( array[i], (TreeViewItem)item );
+          TreeViewItem item = (TreeViewItem)Node.Items[Node.Items.Add( new TreeViewItem() { Header = i.ToString(), FontWeight = FontWeights.Bold, Foreground = new SolidColorBrush( Color.FromRgb( 40, 48, 83 ) ) } )];
+          AddNode( array[i], item );
         }
         return Node;
       }
@@ -101,8 +101,7 @@ namespace s4bMonitor
       hostName = VerifyHostName( hostName );
       if( !hostName[hostName.Length - 1].Equals( '/' ) )
         hostName += "/";
-      FtpWebRequest reqFTP;
-      reqFTP = (FtpWebRequest)FtpWebRequest.Create( "ftp://" + hostName + fileName );
+      FtpWebRequest reqFTP = (FtpWebRequest)FtpWebRequest.Create( "ftp://" + hostName + fileName );
       reqFTP.Method = WebRequestMethods.Ftp.UploadFile;
       reqFTP.Credentials = new NetworkCredential( userId, password );
       reqFTP.EnableSsl = true;
@@ -156,7 +155,6 @@ namespace s4bMonitor
     {
       try
       {
-        string httpPrefix = SkyperConfig.HttpPrefix;
         var responsePing = await client.GetStringAsync( httpPrefix + "ping" );
         var formattedJson = JsonFormatter( responsePing );
         JObj = JObject.Parse( formattedJson );
@@ -170,7 +168,6 @@ namespace s4bMonitor
     }
     #endregion
 
-    #region 2021 10 01
     [ExcludeFromCodeCoverage]
     public bool UpdateConfigFile( string orgId, bool hideSkypeUI )
     {
@@ -196,7 +193,6 @@ namespace s4bMonitor
     {
       try
       {
-        string httpPrefix = SkyperConfig.HttpPrefix;
         responseString = await client.GetStringAsync( httpPrefix + @"get/status" );
       }
       catch( Exception ex )
@@ -205,9 +201,8 @@ namespace s4bMonitor
         AppLogger.Error( ex );
       }
     }
-    #endregion
 
-    #region for SkypeAssist launch function in MainWindow.xaml.cs and Version number in AboutWindow.xaml.cs file
+    #region Version number
     public string UpdateSkypeConnectorVersion()
     {
       string version = "Version: " + Assembly.GetExecutingAssembly().GetName().Version.ToString();
@@ -218,9 +213,8 @@ namespace s4bMonitor
     #region Upload Logfile
     public bool Upload_Logfile( System.Windows.Forms.OpenFileDialog openFileDialog )
     {
-      #region Upload Logfile
       var onPremApi = new OnPremApi( "onprem-api.config",
-         (string)SkyperConfig.OnpremApiAclToken, (string)SkyperConfig.OrgID,
+         SkyperConfig.OnpremApiAclToken, SkyperConfig.OrgID,
          ExtensionData.UserUriHash );
       try
       {
@@ -239,7 +233,6 @@ namespace s4bMonitor
         AppLogger.Error( e.Message );
         return false;
       }
-      #endregion
     }
     #endregion
 
@@ -314,12 +307,9 @@ namespace s4bMonitor
     {
       foreach( JProperty prop in jobj.Properties() )
       {
-        if( prop.Name.ToString() == "displayName" )
+        if( prop.Name == "displayName" )
         {
-          {
-            string result = prop.Value.ToString();
-            return result;
-          }
+          return prop.Value.ToString();
         }
       }
       return "";

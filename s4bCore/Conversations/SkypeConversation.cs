@@ -261,7 +261,7 @@ namespace s4bCore.Conversations
                 }
             }
 
-            this.previousParticipantsUris = this.ParticipantsUris.Select(item => item).ToArray();
+            this.previousParticipantsUris = this.ParticipantsUris.ToArray();
         }
 
         private bool DidWarmTransferOccured(ModalityStateChangedEventArgs e)
