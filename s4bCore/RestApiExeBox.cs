@@ -236,7 +236,7 @@ namespace s4bCore
         }
         private bool TestJson()
         {
-            dynamic test = JsonConvert.DeserializeObject(returnJsonBuff);
+            JsonConvert.DeserializeObject(returnJsonBuff);
             return true;
         }
         private void LoadParamBagFromJson()
