@@ -181,6 +181,7 @@ namespace OnPremUtils
       catch (Exception ex)
       {
         Console.WriteLine(string.Format("-- __fs_write --\n{0}", ex.Message));
+        Utils.TryDispose(webClient);
         return null;
       }
     }
@@ -230,7 +231,7 @@ namespace OnPremUtils
       catch (Exception ex)
       {
         Console.WriteLine(ex.Message);
-        return null;
+        throw;
       }
     }
     public static SqlConnection MSSQLLocalDBConnection(string conn) {
@@ -248,7 +249,15 @@ namespace OnPremUtils
       if (string.IsNullOrEmpty(dbname))
         throw new Exception("DatabaseNameIsNullOrEmpty");
       SqlConnection conn = MSSQLLocalDBConnection();
-      conn.ChangeDatabase(dbname);
+      try
+      {
+        conn.ChangeDatabase(dbname);
+      }
+      catch
+      {
+        conn.Dispose();
+        throw;
+      }
       return conn;
     }
   }

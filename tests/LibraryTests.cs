@@ -53,5 +53,14 @@ namespace Backend.Tests
                 File.Delete("chunked-api.config");
             }
         }
+
+        [Fact]
+        public void DatabaseConnectionThatCannotOpenThrowsItsCause()
+        {
+            // No SQL Server LocalDB here: opening fails as it does when the server is not running.
+            Exception ex = Record.Exception(() => Utils.OnPremDatabaseConnection("backend"));
+            Assert.NotNull(ex);
+            Assert.IsNotType<NullReferenceException>(ex);
+        }
     }
 }
