@@ -71,7 +71,7 @@ namespace s4bCore
     {
       if (cWrapper.TriggerSourceStage == TriggerSourceStage.TriggerSourceStage_Hangup)
         return cWrapper.TriggerSource;
-      if (oldState == ModalityState.Disconnected && (newState == ModalityState.Notified || oldState == ModalityState.Joining))
+      if (oldState == ModalityState.Disconnected && (newState == ModalityState.Notified || newState == ModalityState.Joining))
         return cWrapper.TriggerSource;
       if (cWrapper.TriggerSourceStage == TriggerSourceStage.TriggerSourceStage_Pick_Up &&  oldState == ModalityState.Notified && newState == ModalityState.Connected)
         return cWrapper.TriggerSource;

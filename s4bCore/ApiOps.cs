@@ -416,7 +416,7 @@ namespace s4bCore
 
         private string TelSipFromExt(string ext)
         {
-            if (ext.StartsWith("sip:"))
+            if (ext.StartsWith("sip:") || ext.StartsWith("tel:"))
                 return ext;
             if (ext.Contains("@"))
             {
@@ -429,7 +429,7 @@ namespace s4bCore
         {
             System.Console.WriteLine("\nact: " + ExeBox.CallMethod + "\n" + DateTime.Now + "\ndialing: " + tel);
 
-            if (CWrapperTracker.CheckForConversationWithTheSameParticipants(ExeBox.PbxClient.Uri, "tel:" + tel))
+            if (CWrapperTracker.CheckForConversationWithTheSameParticipants(ExeBox.PbxClient.Uri, tel.StartsWith("tel:") || tel.StartsWith("sip:") ? tel : "tel:" + tel))
             {
                 return ExeBox.SetReturnBuff(HttpStatusCode.BadRequest, "There exist a conversation with the same participants.");
             }

@@ -232,6 +232,7 @@ namespace s4bCore
             catch (Exception ex)
             {
                 AppLogger.Error("Flush exe state error: " + ex.Message);
+                cntx.Response.Abort();
             }
         }
         private bool TestJson()

@@ -167,6 +167,8 @@ namespace Backend.Tests
             string pbx = Answered("caller9@example.com");
             backend.Call("conference?extension=6005", pbx);
             string consultPbx = backend.WaitState("6005", "Connecting", "Connected");
+            Assert.Equal((400, "{\"code\": \"400\", \"msg\": \"There exist a conversation with the same participants.\"}"), backend.Call("conference?extension=6005", pbx));
+            Assert.Equal(400, backend.Call("conferenceV2?destination=tel:6005", pbx).Code);
             Assert.Equal((200, Success), backend.Call("cancel/conference", consultPbx));
             backend.WaitState("6005", "Connected", "Disconnected");
             Assert.Contains(Ping()["pingData"], c => ((string)c["URIs"]).EndsWith("caller9@example.com"));
