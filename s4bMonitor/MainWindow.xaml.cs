@@ -321,6 +321,8 @@ namespace s4bMonitor
             fileDialog.ShowDialog();
 
             string filePath = fileDialog.FileName;
+            Atc?.Dispose();
+            Atc = null;
             try {
                 Atc = new Attachment(filePath);
             }

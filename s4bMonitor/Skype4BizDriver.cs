@@ -29,7 +29,7 @@ namespace s4bMonitor
           if( SkyperConfig.ShowConsole )
             processStartInfo.WindowStyle = ProcessWindowStyle.Normal;
 
-          Process.Start( processStartInfo );
+          Process.Start( processStartInfo )?.Dispose();
           return true;
         }
         catch( Exception ex )

@@ -105,16 +105,15 @@ namespace s4bMonitor
       reqFTP.Method = WebRequestMethods.Ftp.UploadFile;
       reqFTP.Credentials = new NetworkCredential( userId, password );
       reqFTP.EnableSsl = true;
-      StreamReader sourceStream = new StreamReader( logFilePath );
-      byte[] fileContents = Encoding.UTF8.GetBytes( sourceStream.ReadToEnd() );
-      sourceStream.Close();
-      reqFTP.ContentLength = fileContents.Length;
       bool success = true;
       try
       {
-        Stream requestStream = reqFTP.GetRequestStream();
-        requestStream.Write( fileContents, 0, fileContents.Length );
-        requestStream.Close();
+        byte[] fileContents;
+        using( StreamReader sourceStream = new StreamReader( logFilePath ) )
+          fileContents = Encoding.UTF8.GetBytes( sourceStream.ReadToEnd() );
+        reqFTP.ContentLength = fileContents.Length;
+        using( Stream requestStream = reqFTP.GetRequestStream() )
+          requestStream.Write( fileContents, 0, fileContents.Length );
       }
       catch( Exception ex )
       {

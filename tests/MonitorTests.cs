@@ -47,6 +47,13 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void FtpUploadOfALogFileThatCannotBeReadIsUnsuccessful()
+        {
+            string missing = Path.Combine(Path.GetTempPath(), "missing-" + Guid.NewGuid().ToString("N") + ".txt");
+            Assert.False(new Support().FTPUpload(missing, "localhost", "support", "secret"));
+        }
+
+        [Fact]
         public void DecodeMailReadsCredentialsEncryptedWithTheOrgId()
         {
             string encoded;
